@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
@@ -199,5 +200,31 @@ namespace Any
         /// </summary>
         public static Storyboard DoubleAnimation(FrameworkElement element, double currentValue, double newValue, PropertyPath propertyPath, TimeSpan? duration = default) =>
             DoubleAnimation(element, newValue, propertyPath, duration, currentValue);
+
+        public static void ChangeOpacity(UIElement element, double opacity, int durationMs = 200) =>
+            AnimateOpacity(element, opacity, TimeSpan.FromMilliseconds(durationMs));
+
+        /// <summary>Animates the Margin.</summary>
+        public static void ChangeThickness(FrameworkElement element, Thickness margin) => AnimateThickness(element, margin);
+
+        public static void ChangeWidth(FrameworkElement element, double width) => AnimateWidth(element, width);
+
+        /// <summary>
+        /// A frozen or non-solid BorderBrush cannot be animated, so it is first replaced by a new
+        /// SolidColorBrush of its colour (transparent when it had none).
+        /// </summary>
+        public static void AnimateBorderColor(Border border, Color color, int durationMs)
+        {
+            if (border.BorderBrush is not SolidColorBrush brush || brush.IsFrozen)
+            {
+                brush = new SolidColorBrush((border.BorderBrush as SolidColorBrush)?.Color ?? Colors.Transparent);
+                border.BorderBrush = brush;
+            }
+
+            AnimateBrushColor(brush, color, durationMs);
+        }
+
+        public static void AnimateBrushColor(SolidColorBrush brush, Color color, int durationMs) =>
+            AnimateColor(brush, SolidColorBrush.ColorProperty, color, TimeSpan.FromMilliseconds(durationMs));
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Cls.Any;
 using Newtonsoft.Json;
@@ -33,6 +34,8 @@ public class Settings
 	public double MediaVolume { get; set; } = 0.5;
 	/// <summary>0 means Auto.</summary>
 	public double UiScale { get; set; }
+	/// <summary>Ids of the notices the user asked not to show again.</summary>
+	public List<string> DoNotShowAgain { get; set; } = new();
 
 	/// <summary>Safe from any thread: the file is written whole, then moved over the old one.</summary>
 	public void Save()

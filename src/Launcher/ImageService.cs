@@ -91,16 +91,16 @@ namespace Launcher
             }
 
             string new_name_start = string.Join('.', namedata_[..^1]);
-            string named_ = Cls.Cls.Md5(new_name_start) + "." + namedata_[^1];
+            string named_ = Cls.Any.Functions.Md5(new_name_start) + "." + namedata_[^1];
 
-            string file_name_full = System.IO.Path.Combine(Cls.Cls.PathCache, named_);
+            string file_name_full = System.IO.Path.Combine(Cls.Any.Functions.PathCache, named_);
             string extension = namedata_[^1];
 
             ImageSource result = await Task.Run<ImageSource>(async () =>
             {
-                if (!Directory.Exists(Cls.Cls.PathCache))
+                if (!Directory.Exists(Cls.Any.Functions.PathCache))
                 {
-                    Directory.CreateDirectory(Cls.Cls.PathCache);
+                    Directory.CreateDirectory(Cls.Any.Functions.PathCache);
                 }
 
                 string imagesource_ = "";
@@ -127,7 +127,7 @@ namespace Launcher
                             "asset.image",
                             url,
                             "request",
-                            breadcrumbData: new Dictionary<string, string> { ["extension"] = extension, ["cache_file"] = named_ });
+                            data: new Dictionary<string, string> { ["extension"] = extension, ["cache_file"] = named_ });
 
                         var response = await _imageClient.ExecuteGetAsync(req_);
                         var data = response.RawBytes;
@@ -191,7 +191,7 @@ namespace Launcher
                             },
                             TimeSpan.FromMinutes(30));
                         CKeyValueBox box_error = new();
-                        box_error.Add("type", $"{Enums.ERequestErrors.Exception}");
+                        box_error.Add("type", $"{Cls.Enums.ERequestErrors.Exception}");
                         box_error.Add("function", MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
                         box_error.Add("exception", ex.Message ?? "");
                         box_error.Add("stack_trace", ex.StackTrace ?? "");
@@ -273,7 +273,7 @@ namespace Launcher
                             },
                             TimeSpan.FromMinutes(30));
                         CKeyValueBox box_error = new();
-                        box_error.Add("type", $"{Enums.ERequestErrors.Exception}");
+                        box_error.Add("type", $"{Cls.Enums.ERequestErrors.Exception}");
                         box_error.Add("function", MethodBase.GetCurrentMethod()?.DeclaringType?.Name);
                         box_error.Add("exception", ex.Message ?? "");
                         box_error.Add("stack_trace", ex.StackTrace ?? "");

@@ -267,7 +267,7 @@ namespace Launcher
 
                 // All Zapret texts are Russian only, so for any other language the check is
                 // skipped entirely and the settings row is never updated here.
-                if (Language != Dictionary.ELang.Russian)
+                if (Language != Dictionary.ELang.Ru)
                 {
                     Log.Add("[Zapret] интерфейс не русский — проверку пропускаем", ELogType.Message);
                     return;
@@ -417,7 +417,7 @@ namespace Launcher
 
             // Outside the Russian interface the cached state is cleared, which keeps the settings
             // button hidden.
-            if (Language != Dictionary.ELang.Russian)
+            if (Language != Dictionary.ELang.Ru)
             {
                 _zapretState = null;
                 UpdateZapretSettingsRow();
@@ -443,7 +443,7 @@ namespace Launcher
                 var state = _zapretState;
                 // The button shows whenever Zapret is running, including AlreadyFixed, so the user
                 // can still open the dialog manually.
-                var visible = Language == Dictionary.ELang.Russian &&
+                var visible = Language == Dictionary.ELang.Ru &&
                               state != null && state.IsRunning;
 
                 Log.Add($"[Zapret] кнопка в настройках: {(visible ? "показываем" : "скрыта")} " +

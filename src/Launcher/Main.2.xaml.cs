@@ -148,7 +148,7 @@ public partial class Main : Window
             return;
         }
 
-        var currentMd5 = Cls.Md5(currentPw);
+        var currentMd5 = Cls.Any.Functions.Md5(currentPw);
         if (currentMd5 != Settings.Instance.Password)
         {
             ShowFieldError(currentpw_error, changepassword_currentbox_border, Dictionary.GetValue("Неверный текущий пароль"!, Language));
@@ -185,10 +185,10 @@ public partial class Main : Window
 
         try
         {
-            var result = await Api.ChangePassword(Cls.Md5(newPw));
+            var result = await Api.ChangePassword(Cls.Any.Functions.Md5(newPw));
             if (result.Success)
             {
-                Settings.Instance.Password = Cls.Md5(newPw);
+                Settings.Instance.Password = Cls.Any.Functions.Md5(newPw);
                 Settings.Instance.Save();
                 HideElement(messagebox);
                 await Task.Delay(300);

@@ -1,9 +1,5 @@
 using Cls;
-using Cls.ClientDownloader;
-using Cls.Crypto;
-using Cls.Encrypter;
 using Cls.Enums;
-using Cls.WebUpdate;
 using MdXaml;
 using Microsoft.Win32;
 using Newtonsoft.Json;

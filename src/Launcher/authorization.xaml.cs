@@ -284,7 +284,7 @@ namespace Launcher
                 if (password_confirmation == "") { Message(Dictionary.GetValue("Повторно введите пароль", Language), 2500); su_button.IsEnabled = true; return; }
                 if (password_confirmation != password) { Message(Dictionary.GetValue("Пароли не совпадают", Language), 2500); su_button.IsEnabled = true; return; }
 
-                var password_hash = Cls.Md5(password);
+                var password_hash = Cls.Any.Functions.Md5(password);
                 ShowLoader();
                 await Task.Delay(300);
                 Registration tryregistration = await Api.Registration(login, password_hash, referralcode, registrsource);
@@ -322,10 +322,10 @@ namespace Launcher
                 if (login == "") { Message(Dictionary.GetValue("Введите логин", Language), 2500); lg_button.IsEnabled = true; return; }
                 if (password == "") { Message(Dictionary.GetValue("Введите пароль", Language), 2500); lg_button.IsEnabled = true; return; }
 
-                var password_hash = Cls.Md5(password);
+                var password_hash = Cls.Any.Functions.Md5(password);
                 ShowLoader();
                 await Task.Delay(300);
-                Login trylogin = await Api.Login(login, Cls.Md5(password));
+                Login trylogin = await Api.Login(login, Cls.Any.Functions.Md5(password));
                 if (trylogin.Success)
                 {
                     Settings.Instance.Login = login;

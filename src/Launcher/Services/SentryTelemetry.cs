@@ -12,7 +12,6 @@ using System.Security.Authentication;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Cls;
-using Launcher.Widgets.Control;
 using RestSharp;
 using Sentry;
 

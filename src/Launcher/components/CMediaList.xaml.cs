@@ -163,7 +163,7 @@ namespace Launcher.components
         {
             try
             {
-                var path = System.IO.Path.Combine(Cls.PathBase, "media_debug.log");
+                var path = System.IO.Path.Combine(Cls.Any.Functions.PathBase, "media_debug.log");
                 System.IO.File.AppendAllText(path, $"[{DateTime.Now:HH:mm:ss.fff}] {msg}\n");
             }
             catch { }

@@ -17,7 +17,6 @@ public partial class CSelect : UserControl
     /// </summary>
     public delegate void SelectEvent(int index);
 
-    private CChangeCenter Changes = new();
 
     private double _corner_radius = 10.0;
     private List<string> items_ = new();

@@ -198,7 +198,7 @@ namespace Launcher.components
                     // Добавляем обработчик клика
                     warningBtn.PreviewMouseLeftButtonDown += buttonSettings.ButtonType switch
                     {
-                        EButtonType.CloseBox => ButtonCloseEvent,
+                        EButtonType.CloseBox => CloseWithAction(buttonSettings),
                         _ => async (sender, e) =>
                         {
                             buttonSettings.ClickAction?.Invoke();
@@ -237,11 +237,12 @@ namespace Launcher.components
                         button.Icon = buttonSettings.Icon;
                     }
 
-                    // CloseBox buttons close through ButtonCloseEvent; others run ClickAction
-                    // first and then close with this button as Sender.
+                    // CloseBox buttons run their ClickAction, if any, and close through
+                    // ButtonCloseEvent; others run ClickAction first and then close with this
+                    // button as Sender.
                     button.PreviewMouseLeftButtonDown += buttonSettings.ButtonType switch
                     {
-                        EButtonType.CloseBox => ButtonCloseEvent,
+                        EButtonType.CloseBox => CloseWithAction(buttonSettings),
                         _ => async (sender, e) =>
                         {
                             buttonSettings.ClickAction?.Invoke();
@@ -304,6 +305,16 @@ namespace Launcher.components
             secondBtn.HorizontalAlignment = HorizontalAlignment.Right;
             Grid.SetColumn(secondBtn, 2);
 
+            // An expanded button takes the free space, leaving a 12 px gap to the other one.
+            for (var i = 0; i < 2; i++)
+            {
+                if (!Settings.Buttons[i].Expand)
+                    continue;
+                grid.ColumnDefinitions[1].Width = new GridLength(12);
+                grid.ColumnDefinitions[i * 2].Width = new GridLength(1, GridUnitType.Star);
+                (i == 0 ? firstBtn : secondBtn).HorizontalAlignment = HorizontalAlignment.Stretch;
+            }
+
             grid.Children.Add(firstBtn);
             grid.Children.Add(secondBtn);
 
@@ -346,6 +357,18 @@ namespace Launcher.components
         {
             var button = sender as CNButton;
             SendResultAndClose(button ?? null);
+        }
+
+        /// <summary>A CloseBox button runs its action, if it has one, before the block closes.</summary>
+        private MouseButtonEventHandler CloseWithAction(Button buttonSettings)
+        {
+            if (buttonSettings.ClickAction == null)
+                return ButtonCloseEvent;
+            return (sender, e) =>
+            {
+                buttonSettings.ClickAction();
+                ButtonCloseEvent(sender, e);
+            };
         }
 
         /// <summary>
@@ -606,21 +629,25 @@ namespace Launcher.components
             public string? Response { get; set; }
             public bool IsPrimary { get; set; }
             public ImageSource? Icon { get; set; }
+            /// <summary>With SpreadButtons, the button stretches to fill its row.</summary>
+            public bool Expand { get; set; }
 
             public Button(
                 string text,
                 EButtonType buttonType, 
                 string? responseValue = null, 
                 TimeSpan? delay = null, 
-                Action? clickAction = null,
-                bool isPrimary = false)
+                Action? onClick = null,
+                bool isPrimary = false,
+                bool expand = false)
             {
                 Text = text;
                 Delay = delay;
                 ButtonType = buttonType;
-                ClickAction = clickAction;
+                ClickAction = onClick;
                 Response = responseValue;
                 IsPrimary = isPrimary;
+                Expand = expand;
 
                 // A button without an action can only close the block, so its type is forced to
                 // CloseBox whatever was passed.

@@ -3,7 +3,7 @@ using Cls.Any;
 using Cls.Api.Responses;
 using Cls.Errors;
 using Cls.Exceptions;
-using Dictionary;
+using static Cls.Dictionary;
 using Launcher.components.PanelChanger;
 using Launcher.components.PanelChanger.Enums;
 using Launcher.components.PanelChanger.Models;
@@ -16,8 +16,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using static Launcher.components.PanelChanger.Functions.UPanelFunctions;
-using static Launcher.components.ServerSelector;
+using Launcher.components.ServerSelector;
 
 namespace Launcher.components
 {
@@ -35,11 +34,11 @@ namespace Launcher.components
 
         public LogBox Pref { get; set; } = new("ru-tl-s.d Server-Selector");
 
-        public List<CServerSelectorItem> ServerItems { get; set; }
+        public List<CServerSelectorItem> ServerItems { get; set; } = [];
 
-        private List<EServer> Servers { get; set; }
+        private List<EServer> Servers { get; set; } = [EServer.Global, EServer.China, EServer.GlobalMirror, EServer.ChinaMirror];
 
-        private System.Timers.Timer CheckTimer { get; set; }
+        private System.Timers.Timer CheckTimer { get; set; } = new();
 
         /// <summary>
         /// Elapsed fires on a thread-pool thread. CheckUpdates moves the work onto the dispatcher.

@@ -12,11 +12,10 @@ using Cls.Any;
 using Cls.Enums;
 using Cls.Errors;
 using Cls.Exceptions;
-using Dictionary;
+using static Cls.Dictionary;
 using Launcher.components.PanelChanger;
 using Launcher.components.PanelChanger.Models;
-using static Launcher.components.PanelChanger.Functions.UPanelFunctions;
-using static Launcher.components.ServerSelectorItem;
+using Launcher.components.ServerSelectorItem;
 
 namespace Launcher.components
 {
