@@ -104,7 +104,11 @@ namespace Launcher
                 media_viewer.LoadMedia(media, index);
                 ShowElement(media_viewer, 50);
             };
-            media_viewer.CloseViewer += () => HideElement(media_viewer);
+            media_viewer.CloseViewer += async () =>
+            {
+                await HideElementAsync(media_viewer);
+                media_viewer.Visibility = Visibility.Collapsed;
+            };
 
             refcode_copytext.GetDictionaryValue += GetDictionaryValue_GetDictionaryValue;
             refcode_copytext.TrySaveRefCode += TrySaveRefCode;
