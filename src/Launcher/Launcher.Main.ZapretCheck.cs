@@ -164,7 +164,7 @@ namespace Launcher
             try
             {
                 criticalerrorpanel.Visibility = Visibility.Collapsed;
-                HideElement(criticalerrorpanel);
+                await HideElementAsync(criticalerrorpanel);
                 ShowLoader();
 
                 var success = await LoadDatas();

@@ -110,6 +110,11 @@ namespace Launcher
                 media_viewer.Visibility = Visibility.Collapsed;
             };
 
+            server_selector.ServerSelected += () =>
+            {
+                if (Settings.Instance.Network != Api.Server && !((App)Application.Current).RestartApp())
+                    ShowToast(Dictionary.GetValue("Ошибка перезагрузки приложения", Language), ToastType.Error, 3000);
+            };
             refcode_copytext.GetDictionaryValue += GetDictionaryValue_GetDictionaryValue;
             refcode_copytext.TrySaveRefCode += TrySaveRefCode;
 
@@ -123,12 +128,31 @@ namespace Launcher
 
         private async void Main_Loaded(object sender, RoutedEventArgs e)
         {
+            SetTextsWithLanguage();
             await _panels.Init();
             cheatinfo_media.SetLanguage(Language);
             sysinfo_panel.SetLanguage(Language);
             if (NYDecorations.IsNewYear)
                 await SetNYDecorations();
             await LaunchZapretCheck();
+        }
+
+        /// <summary>Main.xaml's fixed texts are their Russian dictionary keys; they are set once in the interface language.</summary>
+        private void SetTextsWithLanguage()
+        {
+            foreach (var text in new[] { balance_caption, activatekey_open_text, products_caption, social_website_text, settings_heading,
+                changepassword_open_text, refcode_caption, server_caption, uiscale_caption, uiscale_btn_save_text, uiscale_btn_cancel_text,
+                period_caption, cheatinfo_buy_text, showsmallinstruction_text, setemail_button_text, changepassword_heading,
+                changepassword_currentbox_placeholder, changepassword_textbox_placeholder, changepasswordconfirm_textblock_placeholder,
+                changepassword_sendbutton_text, descriptionwindow_heading, descriptionwindow_accept_text, productinstruction_heading,
+                productinstruction_accept_text, productinstruction_close_text, activatekey_heading, activatekey_submit_text,
+                activatekey_success_text, criticalerror_heading, criticalerror_retry_text })
+                text.Text = Dictionary.GetValue(text.Text, Language);
+            foreach (var button in new[] { nav_welcome, nav_settings, nav_sysinfo })
+                button.ToolTip = Dictionary.GetValue((string)button.ToolTip, Language);
+            criticalerror_hint.Text = Dictionary.GetValue(criticalerror_hint.Text, Language);
+            refcode_copytext.SetCopyButtonText(Dictionary.GetValue("Копировать", Language));
+            refcode_copytext.SetSaveButtonText(Dictionary.GetValue("Сохранить", Language));
         }
 
         /// <summary>Restoring from the taskbar fades the window back in after the minimise fade-out.</summary>
@@ -141,7 +165,7 @@ namespace Launcher
         /// <summary>The media viewer takes the keys while it is open.</summary>
         private void Main_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (media_viewer.Visibility == Visibility.Visible && media_viewer.Opacity > 0)
+            if (media_viewer.IsVisible)
                 media_viewer.KeyDown(e);
         }
 
@@ -259,10 +283,13 @@ namespace Launcher
 
         private async Task OpenPanel(EMainPanels panel)
         {
+            if (media_viewer.IsVisible)
+                media_viewer.CloseEventViewer();
+            if (panel == EMainPanels.Settings)
+                BindUiScaleRow();
             await _panels.ChangePanel(panel);
             if (panel == EMainPanels.Settings)
             {
-                BindUiScaleRow();
                 RefreshZapretSettingsRow();
                 if (!_serverSelectorStarted)
                 {

@@ -300,7 +300,7 @@ namespace Launcher.components
             else
             {
                 await Dispatcher.BeginInvoke(() => {
-                    element.Opacity = 1;
+                    element.Opacity = 0;
                     element.Visibility = Visibility.Visible;
                 });
             }
