@@ -81,8 +81,8 @@ namespace Launcher
         {
             // Only the last path segment names the cache file. For "…/art/cover.v2.png" the name
             // "cover.v2" is hashed and "png" is kept, giving Md5("cover.v2") + ".png". Urls that
-            // share that segment share one cache file.
-            string[] parts = url.Split("/");
+            // share that segment share one cache file; the query string is not part of it.
+            string[] parts = url.Split('?')[0].Split("/");
             string[] namedata_ = parts[^1].Split(".");
             // A segment with no dot has no extension, so nothing is fetched or cached.
             if (namedata_.Length < 2)

@@ -181,6 +181,9 @@ namespace Launcher
             }
             catch (Exception)
             {
+                HideLoader();
+                criticalerrorpanel.Visibility = Visibility.Visible;
+                ShowElement(criticalerrorpanel);
             }
         }
 

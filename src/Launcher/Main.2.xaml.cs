@@ -92,7 +92,11 @@ public partial class Main : Window
 
             await UpdateDatas();
         }
-        catch (Exception) { }
+        catch (Exception)
+        {
+            HideLoader();
+            ShowToast(Dictionary.GetValue("Произошла ошибка"!, Language), ToastType.Error, 3000);
+        }
     }
 
     private void setemail_textbox_TextChanged(object sender, TextChangedEventArgs e)

@@ -421,10 +421,10 @@ namespace Launcher
             // still runs. The re-fit is queued to run after this WndProc returns.
             if (msg == WM_DPICHANGED)
             {
-                // lParam — указатель на рекомендуемый RECT в device pixels; пересчёт выполняется
-                // через Dispatcher после выхода из WndProc.
-                var capturedRectPtr = lParam;
-                Dispatcher.BeginInvoke(new Action(() => ReapplyOnDpiOrMonitorChange(capturedRectPtr)));
+                // lParam — указатель на рекомендуемый RECT в device pixels, действительный только
+                // внутри WndProc: RECT копируется здесь, пересчёт выполняется через Dispatcher.
+                UIS_RECT? capturedRect = lParam != IntPtr.Zero ? Marshal.PtrToStructure<UIS_RECT>(lParam) : null;
+                Dispatcher.BeginInvoke(new Action(() => ReapplyOnDpiOrMonitorChange(capturedRect)));
             }
             return IntPtr.Zero;
         }
@@ -600,19 +600,18 @@ namespace Launcher
         }
 
         // Пере-fit при смене монитора / настройки DPI.
-        // suggestedRectPtr — указатель на RECT в device пикселях нового монитора (либо 0, если не передан).
-        private void ReapplyOnDpiOrMonitorChange(nint suggestedRectPtr)
+        // suggestedRect — RECT в device пикселях нового монитора (либо null, если не передан).
+        private void ReapplyOnDpiOrMonitorChange(UIS_RECT? suggestedRect)
         {
             // Перемещаем окно на рекомендуемый Windows rect. Конвертация device → DIP через TransformFromDevice.
-            if (suggestedRectPtr != IntPtr.Zero)
+            if (suggestedRect is UIS_RECT suggested)
             {
                 // The window is moved to the suggested rect before ComputeFitScale, so that
                 // MonitorFromWindow resolves the new monitor. Only the position is taken from the
-                // rect; the size comes from ApplyUiScale. A failed read leaves the position
+                // rect; the size comes from ApplyUiScale. A failure here leaves the position
                 // unchanged.
                 try
                 {
-                    var suggested = Marshal.PtrToStructure<UIS_RECT>(suggestedRectPtr);
                     var hwnd = new WindowInteropHelper(this).Handle;
                     var hwndSource = hwnd != IntPtr.Zero ? HwndSource.FromHwnd(hwnd) : null;
                     var transformFromDevice = hwndSource?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;

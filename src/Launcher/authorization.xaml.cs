@@ -239,7 +239,7 @@ namespace Launcher
                 Message(Dictionary.GetValue("Временный пароль отправлен на указанную почту", Language), 4000);
                 return;
             }
-            catch (Exception) { }
+            catch (Exception) { Message(Dictionary.GetValue("Произошла ошибка", Language), 2500); }
         }
 
         public async void HideElement(UIElement element)
@@ -309,7 +309,7 @@ namespace Launcher
 
                 return;
             }
-            catch (Exception) { }
+            catch (Exception) { HideLoader(); Message(Dictionary.GetValue("Произошла ошибка", Language), 2500); su_button.IsEnabled = true; }
         }
         public async void Login()
         {
@@ -347,7 +347,7 @@ namespace Launcher
 
                 return;
             }
-            catch (Exception) { }
+            catch (Exception) { HideLoader(); Message(Dictionary.GetValue("Произошла ошибка", Language), 2500); lg_button.IsEnabled = true; }
         }
         public async void SwapGrid(StackPanel from, StackPanel to)
         {

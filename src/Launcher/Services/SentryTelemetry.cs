@@ -403,7 +403,7 @@ namespace Launcher.Services
                 ["status_code"] = statusCode?.ToString(),
                 ["error"] = error
             };
-            AddEndpointData(eventData, safeEndpoint);
+            AddEndpointData(eventData, endpoint);
             AddExceptionData(eventData, exception);
             eventData["network_error_kind"] = ClassifyDownloadFailure(stage, statusCode, null, exception, error);
 
