@@ -118,4 +118,12 @@ public class CoreTests
 		Assert.Equal("day", Functions.DescribeDays(1, Dictionary.ELang.En));
 		Assert.Equal("days", Functions.DescribeDays(30, Dictionary.ELang.En));
 	}
+
+	[Fact]
+	public void UserGroup_TesterHoldsNeitherAdminNorDeveloper()
+	{
+		Assert.False(UserGroup.Tester.HasFlag(UserGroup.Admin));
+		Assert.False(UserGroup.Tester.HasFlag(UserGroup.Developer));
+		Assert.True((UserGroup.Developer | UserGroup.Admin).HasFlag(UserGroup.Admin));
+	}
 }

@@ -42,7 +42,7 @@ namespace Cls.Enums
         None = 0,
         Developer = 1,
         Admin = 2,
-        Tester = 3
+        Tester = 4
     }
 
     /// <summary>
