@@ -139,19 +139,14 @@ namespace Launcher.components
             nameof(Icon),
             typeof(ImageSource),
             typeof(CNButton),
-            new PropertyMetadata(null)
+            new PropertyMetadata(null,
+                (d, e) => ((CNButton)d).ApplyIcon())
         );
 
         public ImageSource Icon
         {
             get => (ImageSource)GetValue(IconProperty);
-            set
-            {
-                // Collapsing the image also drops its 6-unit right margin, so the text stays
-                // centred when there is no icon.
-                image.Visibility = value == null ? Visibility.Collapsed : Visibility.Visible;
-                SetValue(IconProperty, value);
-            }
+            set => SetValue(IconProperty, value);
         }
 
         // Base (resting) colors — fall back to the defaults when the corresponding
@@ -195,9 +190,9 @@ namespace Launcher.components
         {
             InitializeComponent();
             // The XAML binds Icon and Text with plain bindings, which resolve against this
-            // control. Bindings a parent places on this control's own properties also resolve
-            // against it, not the parent's data context.
-            DataContext = this;
+            // control through the inner border. The control itself keeps the parent's data
+            // context, so bindings a parent places on its properties resolve there.
+            border.DataContext = this;
             // Change callbacks fire only when a value differs from its default, so the defaults
             // are pushed onto the inner elements here, after InitializeComponent has created them.
             ApplyBackground();
@@ -206,6 +201,15 @@ namespace Launcher.components
             ApplyFontWeight();
             ApplyBorderBrush();
             ApplyBorderThickness();
+            ApplyIcon();
+        }
+
+        private void ApplyIcon()
+        {
+            // Collapsing the image also drops its 6-unit right margin, so the text stays
+            // centred when there is no icon.
+            if (image != null)
+                image.Visibility = Icon == null ? Visibility.Collapsed : Visibility.Visible;
         }
 
         private void ApplyBackground()
@@ -289,7 +293,10 @@ namespace Launcher.components
                 // A fresh unfrozen copy is animated. Reading Color from a brush mid-animation
                 // gives the colour currently shown, so a reversed fade starts where the previous
                 // one stopped.
-                target.BorderBrush = new SolidColorBrush(((SolidColorBrush)target.BorderBrush).Color);
+                // A gradient or missing border brush has no single colour and is left as it is.
+                if (target.BorderBrush is not SolidColorBrush current)
+                    return;
+                target.BorderBrush = new SolidColorBrush(current.Color);
                 target.BorderBrush.BeginAnimation(SolidColorBrush.ColorProperty, animation);
             }));
         }

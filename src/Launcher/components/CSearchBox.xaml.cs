@@ -137,6 +137,8 @@ namespace Launcher.components
         {
             Status = CStatus.Placeholder;
             SetStatus();
+            // A leave while focused was ignored, so the focus tint is reset here.
+            if (!block_.IsMouseOver) Grid_MouseLeave(block_, null);
         }
 
         private void Grid_MouseEnter(object sender, MouseEventArgs e)

@@ -504,9 +504,9 @@ namespace Launcher.components
 			// cards.
 			Grid.SetIsSharedSizeScope(content, true);
 
-			// The prefix keeps the group name from starting with a digit, which SharedSizeGroup
-			// does not accept.
-			string groupName = "label_" + card.Title;
+			// The prefix keeps the group name from starting with a digit, and other characters than
+			// letters and digits become '_', as SharedSizeGroup accepts no others.
+			string groupName = "label_" + new string(card.Title.Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
 			foreach (SysItem item in card.Items)
 			{
 				Grid row = new Grid { Margin = new Thickness(0, 0, 0, 5) };
@@ -583,7 +583,7 @@ namespace Launcher.components
 					CornerRadius = new CornerRadius(5),
 					Padding = new Thickness(6, 2, 6, 2),
 					HorizontalAlignment = HorizontalAlignment.Left,
-					Child = new TextBlock { Text = item.Value, Foreground = StateBrush(item.State), FontSize = 10, FontFamily = AppFont }
+					Child = new TextBlock { Text = Value(card, item), Foreground = StateBrush(item.State), FontSize = 10, FontFamily = AppFont }
 				});
 
 				Border badge = new Border

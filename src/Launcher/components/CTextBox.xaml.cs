@@ -119,6 +119,8 @@ namespace Launcher.components
             {
                 ShowPlaceholder();
             }
+            // A leave while focused was ignored, so the focus colour is reset here.
+            if (!IsMouseOver) Grid_MouseLeave(textb_.Parent, null);
         }
         
         private void textb__TextChanged(object sender, TextChangedEventArgs e)

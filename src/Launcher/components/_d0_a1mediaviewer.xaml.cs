@@ -527,6 +527,8 @@ namespace Launcher.components
         }
         public void Back10Seconds()
         {
+            // An image, or a video not opened yet, has no duration to seek in.
+            if (!videoblock_video.NaturalDuration.HasTimeSpan) return;
             TimeSpan totalduration = videoblock_video.NaturalDuration.TimeSpan;
             TimeSpan currentduration = videoblock_video.Position;
 
@@ -544,6 +546,8 @@ namespace Launcher.components
         }
         public void Next10Seconds()
         {
+            // An image, or a video not opened yet, has no duration to seek in.
+            if (!videoblock_video.NaturalDuration.HasTimeSpan) return;
             TimeSpan totalduration = videoblock_video.NaturalDuration.TimeSpan;
             TimeSpan currentduration = videoblock_video.Position;
             // Clamped at the end. For example, 115 s of 120 s goes to 120, and 50 s goes to 60.
@@ -570,7 +574,7 @@ namespace Launcher.components
             CanChangeStatus = false;
             if (newstatus == EStatus.Stoped)
             {
-                Timer.Stop();
+                Timer?.Stop();
                 AnimationHelper.ChangeOpacity(vcbp_view, 1);
                 AnimationHelper.ChangeOpacity(vcbp_pause, 0);
                 // The z-index swap waits for the fade, so the icon becoming visible ends up on

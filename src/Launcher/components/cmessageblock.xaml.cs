@@ -181,6 +181,15 @@ namespace Launcher.components
                     };
                     
                     warningBtn.Child = warningBtnText;
+
+                    // The unplaced CNButton holds the countdown text and enabled state, which the
+                    // delay timer updates; the warning button shows them.
+                    warningBtn.SetBinding(IsEnabledProperty, new System.Windows.Data.Binding(nameof(IsEnabled)) { Source = button });
+                    warningBtnText.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(CNButton.Text)) { Source = button });
+                    if (delayed)
+                    {
+                        DelayDatas.Add(new DelayButtonData(buttonSettings, button, delay));
+                    }
                     
                     // Hover-эффект (цвет фона и текста)
                     warningBtn.MouseEnter += (s, e) =>
@@ -202,7 +211,7 @@ namespace Launcher.components
                         _ => async (sender, e) =>
                         {
                             buttonSettings.ClickAction?.Invoke();
-                            await SendResultAndClose(null);
+                            await SendResultAndClose(button);
                         }
                     };
                     
@@ -379,14 +388,13 @@ namespace Launcher.components
         {
             if (_closed)
                 return;
+            _closed = true;
 
             Closing?.Invoke(this, null);
 
             await Dispose();
 
             Closed?.Invoke(this, null);
-
-            _closed = true;
         }
 
         /// <summary>
@@ -419,6 +427,7 @@ namespace Launcher.components
         {
             if (_closed)
                 return;
+            _closed = true;
 
             var result = new MessageBlockResult(button == null ? ECloseReason.DefaultCloseButton : ECloseReason.Button)
             {
@@ -442,8 +451,6 @@ namespace Launcher.components
             await Dispose();
 
             Closed?.Invoke(this, result);
-
-            _closed = true;
         }
 
         /// <summary>

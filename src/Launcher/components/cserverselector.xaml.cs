@@ -162,7 +162,7 @@ namespace Launcher.components
                 {
                     // The timer pauses during the round so a 10-second tick cannot start a second
                     // round while pings are still pending. It restarts once every item has
-                    // finished.
+                    // finished, unless the control was unloaded and the timer disposed meanwhile.
                     CheckTimer.Stop();
                     var taskList = new List<Task>();
 
@@ -172,7 +172,8 @@ namespace Launcher.components
                     }
 
                     await Task.WhenAll(taskList);
-                    CheckTimer.Start();
+                    if (IsLoaded)
+                        CheckTimer.Start();
                 }
             });
         }

@@ -383,10 +383,9 @@ namespace Launcher.components
                 }
 
                 var pingValue = tryGetUpdate.Response.Ping;
-                // A ping at or above PingTrueLimit (9999) counts as AviableWithBigPing, not
-                // Unaviable. So 12000 gives AviableWithBigPing, but 500 gives Unaviable through
+                // A ping at or above PingTrueLimit (9999) counts as Unaviable, as does 500 through
                 // GetPingStatus.
-                var setStatus = pingValue >= PingTrueLimit ? EStatus.AviableWithBigPing : GetPingStatus(pingValue);
+                var setStatus = pingValue >= PingTrueLimit ? EStatus.Unaviable : GetPingStatus(pingValue);
 
                 await rx(setStatus, pingValue);
             }
